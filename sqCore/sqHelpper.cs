@@ -1,3 +1,6 @@
+using MongoDB.Bson;
+using MongoDB.Bson.IO;
+
 namespace sqCore
 {
     public static class sqHelpper
@@ -10,5 +13,13 @@ namespace sqCore
         /// The unit a task's NextValue counts in between two runs.
         /// </summary>
         public enum NextType { mins, hours, days }
+
+        /// <summary>
+        /// The task as indented JSON, which BsonSerializer.Deserialize&lt;sqTask&gt; reads back.
+        /// </summary>
+        public static string GetTaskJsonPreaty(sqTask Task)
+        {
+            return Task.ToJson(new JsonWriterSettings { Indent = true });
+        }
     }
 }
