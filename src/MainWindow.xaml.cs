@@ -46,7 +46,9 @@ namespace SqlAServer
             MinimizeToTray.Enable(this);
             this.Closed += new EventHandler(MainWindow_Closed);
             sqCore.sqLogger.DebugMode = SqlAServer.Properties.Settings.Default.DebugMode;
+            sqCore.sqLogger.LogDB = this.SqlADB;
             sqCore.sqTask.FilesDirectory = Environment.ExpandEnvironmentVariables(SqlAServer.Properties.Settings.Default.RepositoryPath);
+            sqCore.sqTask.SqlADB = this.SqlADB;
         }
 
         private void MainWindow_Closed(object sender, EventArgs e)
@@ -534,14 +536,15 @@ namespace SqlAServer
 
         private void AddNewDB(sqDB DB)
         {
-            // A new connection is stored only if it connects; a failed connection returns before
-            // the progress bar is reset.
+            // A new connection is stored only if it connects; a failed connection resets the
+            // progress bar and returns.
             if (!(DB.checkConnection()))
             {
                 string Message = "The system failed to connect to the DB, Check the DB params and try again.";
                 Boolean DisplayMessage = true;
                 sqLogger.writeLog(Message, null, null, new List<string> { ((string)DB.getDBParams().ToJson()).ToString() },
                     0, true, false, DisplayMessage);
+                this.ChangeWorkingBar(false);
                 return;
             }
             try
@@ -637,9 +640,8 @@ namespace SqlAServer
             this.ChangeWorkingBar(true);
             try
             {
-                // Runs the entry in TaskList equal to the selected object; after a reload that
-                // entry may be a different instance, and IndexOf then returns -1, which the catch
-                // below logs.
+                // Runs the entry in TaskList equal to the selected object; tasks are equal by Id, so
+                // after a reload IndexOf finds the reloaded instance.
                 this.TaskList[this.TaskList.IndexOf(Task)].runTask(true);
                 string Message = "The task Run successfully.";
                 Boolean IsDebug = true;
@@ -718,9 +720,20 @@ namespace SqlAServer
             // serves every open Edit Json dialog.
             Dialog win = (Dialog)Window.GetWindow((Button)sender);
             string JsonTask = new TextRange(win.DTextBox.Document.ContentStart, win.DTextBox.Document.ContentEnd).Text.ToString();
-            // The edited text is read back as a task; text that does not parse throws here and the
-            // dialog stays open.
-            sqTask Task = BsonSerializer.Deserialize<sqTask>(JsonTask);
+            // The edited text is read back as a task; text that does not parse is logged with a
+            // message and the dialog stays open.
+            sqTask Task;
+            try
+            {
+                Task = BsonSerializer.Deserialize<sqTask>(JsonTask);
+            }
+            catch (Exception ex)
+            {
+                string Message = "The task JSON could not be read, check it and try again.";
+                Boolean DisplayMessage = true;
+                sqLogger.writeLog(Message, null, null, new List<string> { ex.ToString(), JsonTask }, 0, true, false, DisplayMessage);
+                return;
+            }
             // The task is matched by the Id in the edited JSON, so editing _id points the update
             // at another document.
             ChangeTask(Task, Task);
@@ -754,6 +767,7 @@ namespace SqlAServer
                     return;
                 }
                 TableDialog win = new TableDialog();
+                this.InitializeLogsTableDialog(win);
                 ICollectionView view = CollectionViewSource.GetDefaultView(Logs);
                 win.Table.ItemsSource = view;
                 this.ChangeWorkingBar(false);

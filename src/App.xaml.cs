@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SqlAServer
+{
+    public partial class App : Application
+    {
+    }
+}
