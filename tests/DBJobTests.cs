@@ -97,10 +97,7 @@ namespace SqlAServer.Tests
                 sqLogger.writeLog("run " + i, "Export", "file" + i);
             sqLogger.writeLog("another task", "Import");
 
-            // As MainWindow.TaskGetLogs reads them.
-            sqMongoQueryJob<sqLog> GetLogsQuery = new sqMongoQueryJob<sqLog>(sqLogger.LogDB, "Logs", new QueryDocument("TaskName", "Export"));
-            GetLogsQuery.executeJob(100, 0, new string[] { "Time" }, sqHelpper.SortType.Descending);
-            List<sqLog> Logs = GetLogsQuery.QueryResult.Params;
+            List<sqLog> Logs = TestServer.Logs("Export");
 
             Assert.Equal(100, Logs.Count);
             Assert.All(Logs, Log => Assert.StartsWith("run ", Log.LogMessage));
@@ -123,9 +120,7 @@ namespace SqlAServer.Tests
                 sqLogger.DebugMode = false;
             }
 
-            sqMongoQueryJob<sqLog> GetLogsQuery = new sqMongoQueryJob<sqLog>(sqLogger.LogDB, "Logs", new QueryDocument("TaskName", "Debug"));
-            GetLogsQuery.executeJob(0, 0, null, sqHelpper.SortType.Descending);
-            Assert.Equal("shown", Assert.Single(GetLogsQuery.QueryResult.Params).LogMessage);
+            Assert.Equal("shown", Assert.Single(TestServer.Logs("Debug")).LogMessage);
         }
     }
 }

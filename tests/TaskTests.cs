@@ -27,13 +27,6 @@ namespace SqlAServer.Tests
                 NextValue = 1, NextRunTime = DateTime.Now.AddMinutes(-5) };
         }
 
-        private static List<sqLog> Logs(string TaskName)
-        {
-            sqMongoQueryJob<sqLog> GetLogsQuery = new sqMongoQueryJob<sqLog>(sqLogger.LogDB, "Logs", new QueryDocument("TaskName", TaskName));
-            GetLogsQuery.executeJob(100, 0, new string[] { "Time" }, sqHelpper.SortType.Descending);
-            return GetLogsQuery.QueryResult.Params;
-        }
-
         private static List<sqTask> loadTaskList(sqDB SqlADB, BsonDocument Query = null, int Limit = 0, params string[] SortBy)
         {
             sqMongoQueryJob<sqTask> TaskListQuery = new sqMongoQueryJob<sqTask>(SqlADB, "TaskList", Query);
@@ -67,7 +60,7 @@ namespace SqlAServer.Tests
             Assert.Equal(new[] { "north", "north" }, Exported.Select(Document => Document["Region"].AsString));
             Assert.True(Task.IsOk);
             Assert.True(Task.NextRunTime > DateTime.Now);
-            sqLog Log = Assert.Single(Logs("Export"));
+            sqLog Log = Assert.Single(TestServer.Logs("Export"));
             Assert.Equal(new[] { "The task has run.", FilePath }, new[] { Log.LogMessage, Log.Params });
         }
 
@@ -96,7 +89,7 @@ namespace SqlAServer.Tests
             Task.runTask();
 
             Assert.False(Task.IsOk);
-            sqLog Log = Assert.Single(Logs("Export"));
+            sqLog Log = Assert.Single(TestServer.Logs("Export"));
             Assert.True(Log.IsError);
             Assert.Contains("Missing", Assert.Single(Log.Debug));
             Assert.False(Directory.Exists(sqTask.FilesDirectory));

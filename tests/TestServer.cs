@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using MongoDB.Driver;
 using MongodStub;
 using sqCore;
 using Xunit;
@@ -23,6 +25,14 @@ namespace SqlAServer.Tests
         public static sqDB NewDB(string Name = "SqlADB")
         {
             return new sqDB(Name, "localhost", "db" + Guid.NewGuid().ToString("N"), "Mongo", Port, "", "");
+        }
+
+        // A task's logs in sqLogger.LogDB, as MainWindow.TaskGetLogs reads them.
+        public static List<sqLog> Logs(string TaskName)
+        {
+            sqMongoQueryJob<sqLog> GetLogsQuery = new sqMongoQueryJob<sqLog>(sqLogger.LogDB, "Logs", new QueryDocument("TaskName", TaskName));
+            GetLogsQuery.executeJob(100, 0, new string[] { "Time" }, sqHelpper.SortType.Descending);
+            return GetLogsQuery.QueryResult.Params;
         }
     }
 }
