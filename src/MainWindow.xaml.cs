@@ -133,15 +133,15 @@ namespace SqlAServer
         private void SqlAsStop()
         {
             sqLogger.writeLog("SqlAServer shoutdown started.", null, null, null, 0, false, true);
-            // Stopping assumes a start has already run: SqlADBProcess, SqlAThread and
-            // SqlADBConnection are only assigned there, and this method dereferences all three.
-            if (!(this.SqlADBProcess.HasExited))
+            // SqlADBProcess and SqlADBConnection are assigned only as the start goes on, so a stop
+            // during startup finds them still null.
+            if (this.SqlADBProcess != null && !(this.SqlADBProcess.HasExited))
                 this.SqlADBProcess.Kill();
             // Abort ends the loop thread wherever it is, which can be in the middle of a task
             // round.
             if (this.SqlAThread.IsAlive)
                 this.SqlAThread.Abort();
-            if (this.SqlADBConnection.Server.State == MongoServerState.Connected)
+            if (this.SqlADBConnection != null && this.SqlADBConnection.Server.State == MongoServerState.Connected)
                 this.SqlADBConnection.Server.Disconnect();
             // These lines touch controls directly, so this method must run on the UI thread; the
             // slider handler and the Closed event both call it from there.
@@ -301,8 +301,16 @@ namespace SqlAServer
                 // second time would start them all again.
                 var TasksToWaitFor = Tasks.ToArray();
                 // The round blocks until every due task and its write-back have finished, so a
-                // long task delays every later round.
-                Task.WaitAll(TasksToWaitFor);
+                // long task delays every later round. A task that faults cancels its write-back,
+                // and WaitAll then throws once all have finished.
+                try
+                {
+                    Task.WaitAll(TasksToWaitFor);
+                }
+                catch (AggregateException e)
+                {
+                    sqLogger.writeLog("A task failed to run and was not saved.", null, null, new List<string> { e.ToString() }, 0, true, false);
+                }
                 sqLogger.writeLog("All tasks finish.", null, null, null, 0, false, true);
                 // The sleep happens before the TaskList reload, so tasks added or changed in the
                 // database in the meantime are seen only after this wait.
@@ -357,6 +365,9 @@ namespace SqlAServer
 
         private void TaskListTable_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            // A double click that hits no row leaves the selection as it was.
+            if (this.TaskListTable.CurrentItem == null)
+                return;
             // Lets the selected row be highlighted in the grid, which sets the row's background
             // color.
             DataGridRow row = this.TaskListTable.ItemContainerGenerator.ContainerFromItem(this.TaskListTable.CurrentItem) as DataGridRow;
@@ -382,6 +393,8 @@ namespace SqlAServer
 
         private void DBTable_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            if (this.DBTable.CurrentItem == null)
+                return;
             DataGridRow row = this.DBTable.ItemContainerGenerator.ContainerFromItem(this.DBTable.CurrentItem) as DataGridRow;
             this.ChangeSelectionRow(row);
             SelectionObject = (sqDB)((DataGrid)sender).CurrentItem;            
@@ -408,6 +421,7 @@ namespace SqlAServer
 
             if (this.SelectionRow != null)
                 this.SelectionRow.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFAAA6A6"));
+            if (row != null)
                 row.Background = Brushes.LightGoldenrodYellow;
             this.SelectionRow = row;            
         }
