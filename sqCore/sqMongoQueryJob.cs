@@ -33,10 +33,5 @@ namespace sqCore
                     new BsonElement(Field, Sort == sqHelpper.SortType.Ascending ? 1 : -1))));
             this.QueryResult = new sqQueryTreeResult<T> { Params = Find.Skip(Skip).Limit(Limit).ToList() };
         }
-
-        public object getResult()
-        {
-            return this.QueryResult;
-        }
     }
 }

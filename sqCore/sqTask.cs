@@ -28,11 +28,6 @@ namespace sqCore
         /// <summary>The program's own DB, whose DBList holds the DB each task reads.</summary>
         public static sqDB SqlADB { get; set; }
 
-        public DateTime getNextRunTime()
-        {
-            return this.NextRunTime;
-        }
-
         public void changeTaskActiveState()
         {
             this.IsActive = !this.IsActive;

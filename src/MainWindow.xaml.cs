@@ -211,7 +211,7 @@ namespace SqlAServer
                     );                
                 // TaskList is replaced, not edited, so the run loop and RunTaskNow always see the
                 // list from the latest load.
-                this.TaskList = ((sqQueryTreeResult<sqTask>)TaskListQuery.getResult()).Params;
+                this.TaskList = TaskListQuery.QueryResult.Params;
                 try
                 {
                     // Invoke throws once the window is gone, and that case only writes a log
@@ -252,7 +252,7 @@ namespace SqlAServer
             try
             {
                 DBListQuery.executeJob(0, 0, null, sqHelpper.SortType.Descending);
-                List<sqDB> DBList = ((sqQueryTreeResult<sqDB>)DBListQuery.getResult()).Params;
+                List<sqDB> DBList = DBListQuery.QueryResult.Params;
                 try
                 {
                     this.Dispatcher.Invoke(() =>
@@ -332,7 +332,7 @@ namespace SqlAServer
                 // Takes one document, sorted ascending by NextRunTime, from the tasks matching
                 // IsOk == true; it is not filtered on IsActive the way the run round is.
                 GetNextTaskTimeQuery.executeJob(1, 0, new string[] { "NextRunTime" }, sqHelpper.SortType.Ascending);
-                DateTime nextruntime = GetNextTaskTimeQuery.QueryResult.Params[0].getNextRunTime();
+                DateTime nextruntime = GetNextTaskTimeQuery.QueryResult.Params[0].NextRunTime;
                 // Milliseconds from now until the earliest NextRunTime; it comes out negative when
                 // that time has already passed.
                 int miliseconds = (int)nextruntime.ToUniversalTime().Subtract(DateTime.Now.ToUniversalTime()).TotalMilliseconds;

@@ -17,7 +17,7 @@ namespace SqlAServer.Tests
         {
             sqMongoQueryJob<sqDB> DBListQuery = new sqMongoQueryJob<sqDB>(SqlADB, "DBList");
             DBListQuery.executeJob(0, 0, null, sqHelpper.SortType.Descending);
-            return ((sqQueryTreeResult<sqDB>)DBListQuery.getResult()).Params;
+            return DBListQuery.QueryResult.Params;
         }
 
         private static sqDB AddDB(sqDB SqlADB, string Name)

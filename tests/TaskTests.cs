@@ -31,7 +31,7 @@ namespace SqlAServer.Tests
         {
             sqMongoQueryJob<sqTask> TaskListQuery = new sqMongoQueryJob<sqTask>(SqlADB, "TaskList", Query);
             TaskListQuery.executeJob(Limit, 0, SortBy, sqHelpper.SortType.Ascending);
-            return ((sqQueryTreeResult<sqTask>)TaskListQuery.getResult()).Params;
+            return TaskListQuery.QueryResult.Params;
         }
 
         private static void InsertTask(sqTask Task)
@@ -110,7 +110,7 @@ namespace SqlAServer.Tests
             sqTask Next = Assert.Single(loadTaskList(sqTask.SqlADB, new QueryDocument("IsOk", true), 1, "NextRunTime"));
 
             Assert.Equal(new[] { "C", "D", "A", "B" }, TaskList.Select(Task => Task.Name));
-            Assert.Equal(At8, Next.getNextRunTime());
+            Assert.Equal(At8, Next.NextRunTime);
         }
 
         [Fact]
