@@ -457,7 +457,7 @@ namespace SqlAServer
                 string Message = "The system failed to connect to the DB, Check the DB params and try again.";
                 Boolean DisplayMessage = true;
                 // The write shows DBParams rather than the whole sqDB object.
-                sqLogger.writeLog(Message,null, null, new List<string> { ((string)NewDB.getDBParams().ToJson()).ToString() },
+                sqLogger.writeLog(Message,null, null, new List<string> { NewDB.getDBParams().ToJson() },
                     0, true, false, DisplayMessage);
             }
             else
@@ -556,7 +556,7 @@ namespace SqlAServer
             {
                 string Message = "The system failed to connect to the DB, Check the DB params and try again.";
                 Boolean DisplayMessage = true;
-                sqLogger.writeLog(Message, null, null, new List<string> { ((string)DB.getDBParams().ToJson()).ToString() },
+                sqLogger.writeLog(Message, null, null, new List<string> { DB.getDBParams().ToJson() },
                     0, true, false, DisplayMessage);
                 this.ChangeWorkingBar(false);
                 return;
@@ -733,7 +733,7 @@ namespace SqlAServer
             // The dialog that owns the button is found from the button itself, so one handler
             // serves every open Edit Json dialog.
             Dialog win = (Dialog)Window.GetWindow((Button)sender);
-            string JsonTask = new TextRange(win.DTextBox.Document.ContentStart, win.DTextBox.Document.ContentEnd).Text.ToString();
+            string JsonTask = new TextRange(win.DTextBox.Document.ContentStart, win.DTextBox.Document.ContentEnd).Text;
             // The edited text is read back as a task; text that does not parse is logged with a
             // message and the dialog stays open.
             sqTask Task;
@@ -792,7 +792,7 @@ namespace SqlAServer
         private List<sqLog> TaskGetLogs(sqTask Task)
         {
             sqMongoQueryJob<sqLog> GetLogsQuery = new sqMongoQueryJob<sqLog>(this.SqlADB, "Logs",
-                new QueryDocument("TaskName", ((sqTask)SelectionObject).Name));
+                new QueryDocument("TaskName", Task.Name));
             // Returns at most the 100 newest log entries, newest first.
             GetLogsQuery.executeJob(100, 0, new string [] { "Time"}, sqHelpper.SortType.Descending);
             return GetLogsQuery.QueryResult.Params;
@@ -846,12 +846,12 @@ namespace SqlAServer
                 DataGridRow row = new DataGridRow();
                 if (SelectionObject.GetType() == typeof(sqTask))
                 {                    
-                    this.SelectedIndex = this.TaskListTable.Items.IndexOf((sqTask)SelectionObject);
+                    this.SelectedIndex = this.TaskListTable.Items.IndexOf(SelectionObject);
                     row = this.TaskListTable.ItemContainerGenerator.ContainerFromIndex(this.SelectedIndex) as DataGridRow;
                 }
                 else if (SelectionObject.GetType() == typeof(sqDB))
                 {
-                    this.SelectedIndex = this.DBTable.Items.IndexOf((sqDB)SelectionObject);
+                    this.SelectedIndex = this.DBTable.Items.IndexOf(SelectionObject);
                     row = this.DBTable.ItemContainerGenerator.ContainerFromIndex(this.SelectedIndex) as DataGridRow;
                 }
                 row.Background = Brushes.LightGoldenrodYellow;
