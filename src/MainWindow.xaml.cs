@@ -111,9 +111,9 @@ namespace SqlAServer
             Task MongoDBServerlistenTsk = new Task(MongoDBServerlisten);
             MongoDBServerlistenTsk.Start();
             MongoDBServerlistenTsk.Wait();
-            Task RefreshDataFromSlqADBTsk = new Task(RefreshDataFromSlqADB);
-            RefreshDataFromSlqADBTsk.Start();
-            RefreshDataFromSlqADBTsk.Wait();
+            Task RefreshDataFromSqlADBTsk = new Task(RefreshDataFromSqlADB);
+            RefreshDataFromSqlADBTsk.Start();
+            RefreshDataFromSqlADBTsk.Wait();
             this.Dispatcher.Invoke(new Action(() =>
             {
                 StateLable.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("LightGreen"));
@@ -155,13 +155,13 @@ namespace SqlAServer
 
         private void MongoDBServerlisten()
         {
-            string sqladath = Environment.ExpandEnvironmentVariables(Properties.Settings.Default.SqlADBPath);
+            string sqlaPath = Environment.ExpandEnvironmentVariables(Properties.Settings.Default.SqlADBPath);
 
             try
             {
                 // A leftover mongod.lock in the data directory is deleted before mongod starts;
                 // when the delete throws, the error is only logged and startup goes on.
-                File.Delete(sqladath + "\\DB\\mongod.lock");
+                File.Delete(sqlaPath + "\\DB\\mongod.lock");
                 sqLogger.writeLog("mongod.lock file has been removed.", null, null, null, 0, true, true);
             }
             catch (Exception e)
@@ -172,14 +172,14 @@ namespace SqlAServer
             }
             // The executable path is quoted and --dbpath points at the DB folder under the
             // configured SqlADBPath, so the path may contain spaces.
-            ProcessStartInfo pinfo = new ProcessStartInfo('"' + sqladath + "\\Mongo\\bin\\mongod.exe" + '"', "--dbpath \"" + sqladath + "\\DB\"");
+            ProcessStartInfo pinfo = new ProcessStartInfo('"' + sqlaPath + "\\Mongo\\bin\\mongod.exe" + '"', "--dbpath \"" + sqlaPath + "\\DB\"");
             pinfo.WindowStyle = ProcessWindowStyle.Hidden;            
             // Process.Start returns without waiting for mongod to accept connections.
             this.SqlADBProcess = Process.Start(pinfo);
 
         }
 
-        private void RefreshDataFromSlqADB()
+        private void RefreshDataFromSqlADB()
         {
             // The connection made here is used only to be disconnected at the end; the two list
             // loads build their own queries from SqlADB.
