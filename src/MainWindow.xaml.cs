@@ -167,8 +167,8 @@ namespace SqlAServer
             catch (Exception e)
             {
                 string Message = "mongod.lock file is not exists.";
-                Boolean DisplayMessage = true;
-                sqLogger.writeLog(Message, null, e.ToJson(),null, 0, false, DisplayMessage);
+                Boolean IsDebug = true;
+                sqLogger.writeLog(Message, null, e.ToJson(),null, 0, false, IsDebug);
             }
             // The executable path is quoted and --dbpath points at the DB folder under the
             // configured SqlADBPath, so the path may contain spaces.
@@ -233,11 +233,11 @@ namespace SqlAServer
             {
                 //Printing The System Faild
                 string Message = "The system failed to exeute the job.";
-                Boolean DisplayMessage = true;
+                Boolean IsError = true;
                 List<string> Debug = new List<string>();
                 Debug.Add(e.ToString());
                 Debug.Add(TaskListQuery.ToJson());
-                sqLogger.writeLog(Message, null, null, Debug, 0, DisplayMessage, false);
+                sqLogger.writeLog(Message, null, null, Debug, 0, IsError, false);
 
 
             }
@@ -273,11 +273,11 @@ namespace SqlAServer
             {
                 //Printing The System Faild
                 string Message = "The system failed to exeute the job.";
-                Boolean DisplayMessage = true;
+                Boolean IsError = true;
                 List<string> Debug = new List<string>();
                 Debug.Add(e.ToString());
                 Debug.Add(DBListQuery.ToJson());
-                sqLogger.writeLog(Message, null, null, Debug, 0, DisplayMessage, false);
+                sqLogger.writeLog(Message, null, null, Debug, 0, IsError, false);
 
 
             }
@@ -355,8 +355,8 @@ namespace SqlAServer
             catch (Exception e)
             {
                 string Message = "Failed calculating time remaining to the next round. Decided to wait 2 hours.";
-                Boolean IsDebug = true;
-                sqLogger.writeLog(Message, null, e.ToString(), null, 0, IsDebug, false);
+                Boolean IsError = true;
+                sqLogger.writeLog(Message, null, e.ToString(), null, 0, IsError, false);
                 // On any failure, including an empty result where Params[0] throws, the loop waits
                 // the full 2 hours.
                 return 7200000;
@@ -658,8 +658,8 @@ namespace SqlAServer
                 // after a reload IndexOf finds the reloaded instance.
                 this.TaskList[this.TaskList.IndexOf(Task)].runTask(true);
                 string Message = "The task Run successfully.";
-                Boolean IsDebug = true;
-                sqLogger.writeLog(Message, null, null, null, 0, false, true, IsDebug);
+                Boolean DisplayMessage = true;
+                sqLogger.writeLog(Message, null, null, null, 0, false, true, DisplayMessage);
             }
             catch (Exception e)
             {
@@ -775,8 +775,8 @@ namespace SqlAServer
                 if (Logs.Count() <= 0)
                 {
                     string Message = "The task has'nt logs yet.";
-                    Boolean DisplayMessage = true, OnlyDebug = true;
-                    sqLogger.writeLog(Message, null, ((sqTask)SelectionObject).Name,null, 0, DisplayMessage, false, OnlyDebug);
+                    Boolean IsError = true, DisplayMessage = true;
+                    sqLogger.writeLog(Message, null, ((sqTask)SelectionObject).Name,null, 0, IsError, false, DisplayMessage);
                     this.ChangeWorkingBar(false);
                     return;
                 }
